@@ -4,27 +4,27 @@ namespace LORVELIN.LayoutBinaryConverter.TexConv {
     /// compared value.
     /// </summary>
     public enum TexelFormat {
-        L4,
-        A4,
-        L8,
-        A8,
-        LA4,
-        LA8,
-        HILO8,
-        RGB565,
-        RGB8,
-        RGB5A1,
-        RGBA4,
-        RGBA8,
-        ETC1,
-        ETC1A4,
-        BC1,
-        BC2,
-        BC3,
-        BC4L,
-        BC4A,
-        BC5,
-        RGB565_INDIRECT
+        eL4,
+        eA4,
+        eL8,
+        eA8,
+        eLA4,
+        eLA8,
+        eHILO8,
+        eRGB565,
+        eRGB888,
+        eRGB5A1,
+        eRGBA4,
+        eRGBA8,
+        eETC1,
+        eETC1A4,
+        eBC1,
+        eBC2,
+        eBC3,
+        eBC4L,
+        eBC4A,
+        eBC5,
+        eRGB565_INDIRECT
     };
 
 } // namespace

@@ -109,11 +109,11 @@ namespace LORVELIN.LayoutBinaryConverter
 
                                 if (written < width)
                                 {
-                                    // A leftover odd texel goes into the high nibble and the low
+                                    // A leftover odd texel goes into the low nibble and the high
                                     // nibble is zero. Adding 2 to written keeps the count in whole
                                     // bytes' worth of texels, so the row padding below starts at
                                     // the next byte.
-                                    buffer[pDst] = (byte)(*(pSrc * 4 + tempTexture) & 0xF0);
+                                    buffer[pDst] = (byte)(*(pSrc * 4 + tempTexture) >> 4);
                                     pDst += 1;
 
                                     pSrc += 1;

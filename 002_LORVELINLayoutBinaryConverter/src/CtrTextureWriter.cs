@@ -56,13 +56,22 @@ namespace LORVELIN.LayoutBinaryConverter
                 int numPixels = texImage.lyColor.Width * texImage.lyColor.Height;
 
                 // Four bytes are reserved per source pixel. This covers every layout
-                // CopyTexImageDataToGX2Surface writes: 4 bytes per texel, or 2 for RGB565. The
-                // block is released only after ConvertToCTRFormat has run.
+                // CopyTexImageDataToGX2Surface writes: 4 bytes per texel, or 2 for RGB565. After a
+                // successful copy, the block is released only after ConvertToCTRFormat has run.
                 byte* tempTexture = (byte*)Marshal.AllocHGlobal(numPixels * 4).ToPointer();
                 // This must run before the switch, because every case below reads its texels from
                 // tempTexture. Each texel sits at a 4-byte stride, except in RGB565, where it sits
-                // at a 2-byte stride.
-                CopyTexImageDataToGX2Surface(tempTexture, texImage, texFormat, degamma);
+                // at a 2-byte stride. If it refuses the format, the block is freed before the
+                // exception goes on.
+                try
+                {
+                    CopyTexImageDataToGX2Surface(tempTexture, texImage, texFormat, degamma);
+                }
+                catch
+                {
+                    Marshal.FreeHGlobal(new IntPtr(tempTexture));
+                    throw;
+                }
 
                 /* Convert the texture */
                 switch (texFormat)

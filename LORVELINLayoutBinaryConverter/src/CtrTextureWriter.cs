@@ -907,12 +907,12 @@ namespace LORVELIN.LayoutBinaryConverter
         /// </summary>
         public static byte[] ConvertSrcImageToCTRFormatArray(SrcImage[] texImages, TexelFormat texFormat, [MarshalAs(UnmanagedType.U1)] bool tiling)
         {
-            int x = texImages.Length;
-            ConvertedImage[] convertedImages = new ConvertedImage[x];
+            int imageCount = texImages.Length;
+            ConvertedImage[] convertedImages = new ConvertedImage[imageCount];
 
             /* Convert to array of convertedImages*/
             int i = 0;
-            if (0 < x)
+            if (0 < imageCount)
             {
                 do
                 {
@@ -922,42 +922,39 @@ namespace LORVELIN.LayoutBinaryConverter
                 while (i < texImages.Length);
             }
 
-            int ConvConvertedImagesCount = 0;
+            int totalLength = 0;
 
             int j = 0;
-            int SizeOfTextureCount = convertedImages.Length;
-
-            int textureCount = SizeOfTextureCount;
-            if (0 < textureCount)
+            if (0 < imageCount)
             {
                 do
                 {
                     // The total length is summed first so the output can be allocated once, at its
                     // exact size.
-                    ConvConvertedImagesCount = convertedImages[j].image.Length + ConvConvertedImagesCount;
+                    totalLength = convertedImages[j].image.Length + totalLength;
                     j++;
                 }
-                while (j < textureCount);
+                while (j < imageCount);
             }
 
             //Calculate length of all converted images
-            byte[] new2DSTextureBuffer = new byte[ConvConvertedImagesCount];
+            byte[] new2DSTextureBuffer = new byte[totalLength];
 
             int index = 0;
-            // The counter is reused here as the index of the image being copied, while index
-            // tracks the write offset in the output.
-            ConvConvertedImagesCount = 0;
+            // imageIndex is the image being copied, while index tracks the write offset in the
+            // output.
+            int imageIndex = 0;
 
-            if (0 < SizeOfTextureCount)
+            if (0 < imageCount)
             {
                 do
                 {
-                    byte[] image = convertedImages[ConvConvertedImagesCount].image;
+                    byte[] image = convertedImages[imageIndex].image;
                     Array.Copy(image, 0, new2DSTextureBuffer, index, image.Length);
                     index = image.Length + index;
-                    ConvConvertedImagesCount++;
+                    imageIndex++;
                 }
-                while (ConvConvertedImagesCount < convertedImages.Length);
+                while (imageIndex < convertedImages.Length);
             }
 
             return new2DSTextureBuffer;

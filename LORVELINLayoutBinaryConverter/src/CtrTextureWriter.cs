@@ -1,6 +1,5 @@
 using System;
 using System.Runtime.InteropServices;
-using System.Security;
 using LORVELIN.LayoutBinaryConverter.TexConv;
 
 namespace LORVELIN.LayoutBinaryConverter
@@ -12,7 +11,7 @@ namespace LORVELIN.LayoutBinaryConverter
         /// buffer to ConvertToCTRFormat. Both dimensions are padded up to a power of two that is at
         /// least 8. Only texImage, texFormat and degamma affect the result.
         /// </summary>
-        public static ConvertedImage ConvertSrcImageToCtrFormat(SrcImage texImage, TexelFormat texFormat, [MarshalAs(UnmanagedType.U1)] bool convertTilling, [MarshalAs(UnmanagedType.U1)] bool degamma)
+        public static ConvertedImage ConvertSrcImageToCtrFormat(SrcImage texImage, TexelFormat texFormat, bool convertTilling, bool degamma)
         {
             unsafe
             {
@@ -905,7 +904,7 @@ namespace LORVELIN.LayoutBinaryConverter
         /// Converts every image with tiling and degamma off, then concatenates the results in input
         /// order. An empty array yields an empty byte array.
         /// </summary>
-        public static byte[] ConvertSrcImageToCTRFormatArray(SrcImage[] texImages, TexelFormat texFormat, [MarshalAs(UnmanagedType.U1)] bool tiling)
+        public static byte[] ConvertSrcImageToCTRFormatArray(SrcImage[] texImages, TexelFormat texFormat, bool tiling)
         {
             int imageCount = texImages.Length;
             ConvertedImage[] convertedImages = new ConvertedImage[imageCount];
@@ -965,7 +964,7 @@ namespace LORVELIN.LayoutBinaryConverter
         /// layer is read as 3 bytes per pixel, in R, G, B order. An alpha layer, when present, is
         /// read as 1 byte per pixel.
         /// </summary>
-        private static unsafe void CopyTexImageDataToGX2Surface(byte* buffer, SrcImage texImage, TexelFormat texFormat, [MarshalAs(UnmanagedType.U1)] bool degamma)
+        private static unsafe void CopyTexImageDataToGX2Surface(byte* buffer, SrcImage texImage, TexelFormat texFormat, bool degamma)
         {
             uint height = (uint)texImage.lyColor.Height;
             uint width = (uint)texImage.lyColor.Width;

@@ -52,7 +52,7 @@ namespace LORVELIN.LayoutBinaryConverter
                 // This count uses the unpadded source dimensions, because the temporary buffer
                 // holds only real pixels. Padding is added later, while the output buffer is
                 // written.
-                int numPixels = texImage.lyColor.Width * texImage.lyColor.Height;
+                int numPixels = width * height;
 
                 // Four bytes are reserved per source pixel. This covers every layout
                 // CopyTexImageDataToGX2Surface writes: 4 bytes per texel, or 2 for RGB565. After a

@@ -23,20 +23,10 @@ namespace LORVELIN.LayoutBinaryConverter.TexConv {
         }
 
         /// <summary>
-        /// The switch does nothing for any type; bufSize alone decides the buffer length, so a
-        /// caller-supplied size must cover width, height and the type's bytes per texel.
+        /// bufSize alone decides the buffer length, so a caller-supplied size must cover width,
+        /// height and the type's bytes per texel.
         /// </summary>
         public Layer(LayerType type, int width, int height, int bufSize) {
-            switch (type) {
-            case LayerType.COLOR_RGB24:
-                break;
-            case LayerType.COLOR_CI16:
-                break;
-            case LayerType.ALPHA_A8:
-                break;
-            case LayerType.COLOR_CMP:
-                break;
-            }
             this._type = type;
             this._width = width;
             this._height = height;
